@@ -21,18 +21,18 @@ namespace UpdaterRestClients.Extensions
         {
             try
             {
-                var concurrentName = request.Resource;
+                var resource = request.Resource;
                 var requestParameters = request.Parameters?
                                             .Where(i=> i.Type == ParameterType.GetOrPost)
                                             .ToDictionary(item => item.Name, item => item.Value);
-                var requestQueries = request.Parameters?
+                var requestHeaders = request.Parameters?
                                           .Where(i => i.Type == ParameterType.HttpHeader)
                                           .ToDictionary(item => item.Name, item => item.Value);
-                var logRequestResponse = new
+                var logRestRequest = new
                 {
-                    ConcurrentName = concurrentName,
+                    ConcurrentName = resource,
                     RequestParameters = requestParameters,
-                    RequestQueries = requestQueries,
+                    RequestQueries = requestHeaders,
                 };
 
                 var logRestResponse = new
@@ -67,7 +67,7 @@ namespace UpdaterRestClients.Extensions
                             "{Method} {AbsolutePath} failed.\n{@Request}\n{@Response}",
                             request.Method,
                             client.BuildUri(request).AbsolutePath,
-                            logRequestResponse,
+                            logRestRequest,
                             logRestResponse);
                     }
                 }
@@ -79,7 +79,7 @@ namespace UpdaterRestClients.Extensions
                         "{Method} {AbsolutePath}\n{@Request}\n{@Response}",
                         request.Method,
                         client.BuildUri(request).AbsolutePath,
-                        logRequestResponse,
+                        logRestRequest,
                         logRestResponse);
                 }
             }
