@@ -137,7 +137,7 @@ namespace UpdaterRestClients.Extensions
             if (client == null)
                 throw new ArgumentNullException(nameof(client));
 
-            var fallbackPolicy = Policy
+            var retryPolicy = Policy
                 .HandleResult<RestResponse>(item => item.StatusCode == 0) // (HttpStatusCode)0 = Unknown
                 .OrResult(item => item.ErrorException != null)
                 .WaitAndRetry(
@@ -157,8 +157,7 @@ namespace UpdaterRestClients.Extensions
                             restResponse.Result.ResponseUri,
                             restResponse.Result.Content));
 
-            RestResponse response = fallbackPolicy.Execute(() => Execute(client, request, logger));
-            return response;
+            return retryPolicy.Execute(() => Execute(client, request, logger));
         }
     }
 }
