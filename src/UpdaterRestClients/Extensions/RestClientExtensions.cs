@@ -111,14 +111,12 @@ namespace UpdaterRestClients.Extensions
             }
             catch (Exception ex)
             {
-                var errorResponse = new RestResponse()
+                response = new RestResponse()
                 {
                     ErrorException = ex,
                     ErrorMessage = ex.Message,
                 };
-
-                response = errorResponse;
-                return errorResponse;
+                return response;
             }
             finally
             {
