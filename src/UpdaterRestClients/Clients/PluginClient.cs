@@ -47,7 +47,7 @@ namespace UpdaterRestClients.Clients
 
                 var result = restResponse.Content?.Trim() ?? String.Empty;
 
-                if (Version.TryParse(result, out Version parsedResult))
+                if (Version.TryParse(result, out _))
                 {
                     return result;
                 }
